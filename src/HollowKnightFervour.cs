@@ -34,7 +34,11 @@ internal static class HealingIcon
             {
                 string root = Path.GetDirectoryName(typeof(Plugin).Assembly.Location);
                 texture = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-                if (!ImageConversion.LoadImage(texture, File.ReadAllBytes(Path.Combine(root, "assets", "knight-selected-v1.png")))) return;
+                if (!ImageConversion.LoadImage(texture, File.ReadAllBytes(Path.Combine(root, "assets", "knight-selected-v1.png"))))
+                {
+                    Debug.LogWarning("Knight fleece portrait: the image can't be decoded.");
+                    return;
+                }
                 texture.wrapMode = TextureWrapMode.Clamp;
                 // Unity measures sprite rects from the bottom-left, so this crops a 482×490 block
                 // whose top edge sits 98 px below the image top; for a 1000 px tall image y is
