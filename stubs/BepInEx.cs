@@ -13,9 +13,7 @@ namespace BepInEx
     public sealed class BepInPlugin : Attribute
     {
         public string GUID { get; }
-        public string Name { get; }
-        public string Version { get; }
-        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = version; }
+        public BepInPlugin(string guid, string name, string version) { GUID = guid; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour

@@ -85,14 +85,19 @@ public class KnightTests
     }
 
     [Fact]
-    public void TrackedStateDecidesArmsThroughItsLiveTracks()
+    public void LiveTracksDecideWhetherTheArmsHangHideOrFold()
     {
         using var host = new Host(knightFleece: 7);
+        float Span(float[] vertices, int axis) => vertices.Where((_, i) => i % 2 == axis).Max() - vertices.Where((_, i) => i % 2 == axis).Min();
         var player = Host.Player(7, 270, "idle", "attack");
-        Assert.Contains("ARM_LEFT", Host.Frame(player).Select(part => part.Slot));
-        // A track faded out to nothing no longer counts.
+        float[] hanging = Part(Host.Frame(player), "ARM_LEFT").WorldVertices;
+        Assert.True(Span(hanging, 1) > Span(hanging, 0));
+        // A track faded out to nothing no longer counts, which leaves idle alone: the arms hide.
         player.Spine.AnimationState.Tracks.Items[1].Alpha = 0;
         Assert.DoesNotContain("ARM_LEFT", Host.Frame(player).Select(part => part.Slot));
+        // Praying folds them, held out sideways.
+        float[] folded = Part(Host.Frame(Host.Player(7, 270, "pray")), "ARM_LEFT").WorldVertices;
+        Assert.True(Span(folded, 1) < Span(folded, 0));
     }
 
     [Fact]
