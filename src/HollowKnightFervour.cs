@@ -14,7 +14,7 @@ using UnityEngine;
 namespace HollowKnightCult;
 
 [HarmonyPatch(typeof(FleeceIconMapping), "GetImage", typeof(int))]
-internal static class HealingIcon
+internal static class KnightPortraitPatch
 {
     private static Sprite icon;
     private static Texture2D texture;

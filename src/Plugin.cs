@@ -20,7 +20,7 @@ public sealed class Plugin : BaseUnityPlugin
     private void OnDestroy()
     {
         _harmony.UnpatchAll(Guid);
-        HealingIcon.Release();
+        KnightPortraitPatch.Release();
     }
 }
 
