@@ -178,8 +178,8 @@ namespace HollowKnightCult
                 // The head must be placed before GetMaskChin, which reads the freshly written
                 // offsets to anchor the body.
                 PlaceHead(head, replacementTarget);
-                GetMaskChin(head, replacementTarget, out var neckX, out var neckY);
-                _body?.BeginFrame(neckX, neckY, compactArms, _verticalProgress.HasValue);
+                GetMaskChin(head, replacementTarget, out var chinX, out var chinY);
+                _body?.BeginFrame(chinX, chinY, compactArms, _verticalProgress.HasValue);
             }
             else _body?.BeginFrame(null, null, compactArms, false);
 
@@ -244,18 +244,18 @@ namespace HollowKnightCult
                 if (limb && replacement == null)
                     slot.R = slot.G = slot.B = poncho ? 0.22f : 0.06f;
             }
-            var poncho2 = _skeleton.FindSlot("images/PonchoExtra");
-            if (_body != null && poncho2.Attachment is Spine.RegionAttachment)
+            var ponchoExtra = _skeleton.FindSlot("images/PonchoExtra");
+            if (_body != null && ponchoExtra.Attachment is Spine.RegionAttachment)
             {
                 // The extra poncho is removed, and its central render slot is drawn just above
                 // Body. The arms are then moved directly beneath that render slot.
-                int from = _skeleton.DrawOrder.IndexOf(poncho2);
+                int from = _skeleton.DrawOrder.IndexOf(ponchoExtra);
                 if (from >= 0)
                 {
                     CaptureDrawOrder();
                     _skeleton.DrawOrder.RemoveAt(from);
                     int body = _skeleton.DrawOrder.IndexOf(_skeleton.FindSlot("images/Body"));
-                    var renderSlot = _body.CentralRenderSlot(poncho2);
+                    var renderSlot = _body.CentralRenderSlot(ponchoExtra);
                     _skeleton.DrawOrder.Insert(body + 1, renderSlot);
                     foreach (string limbName in new[] { "ARM_LEFT", "images/Arm" })
                     {
@@ -318,8 +318,8 @@ namespace HollowKnightCult
             {
                 Array.Clear(light.Offset, 0, light.Offset.Length); return;
             }
-            bool backFace = Math.Abs(_headTurn) > 0.1f;
-            float u = backFace ? (left ? 0.487f : 0.795f) : (left ? 0.336f : 0.654f);
+            bool turned = Math.Abs(_headTurn) > 0.1f;
+            float u = turned ? (left ? 0.487f : 0.795f) : (left ? 0.336f : 0.654f);
             var page = (Spine.AtlasRegion)head.RendererObject;
             // The head art has a 6-pixel border on every side, so u is remapped into the inner
             // region. On a 112-pixel-wide page, u = 0.336 becomes (6 + 0.336 * 100) / 112 ≈ 0.354.
@@ -334,8 +334,8 @@ namespace HollowKnightCult
             float cy = y1 + (y2 - y1) * u + (y3 - y1) * v;
             // Half-extents of the light quad are 6% of the head width (3.8% for the right eye on
             // the turned art) and 9.5% of its height.
-            float centreBias = backFace && !left ? 0.038f : 0.06f;
-            float bx = (x2 - x1) * centreBias, by = (y2 - y1) * centreBias;
+            float halfWidth = turned && !left ? 0.038f : 0.06f;
+            float bx = (x2 - x1) * halfWidth, by = (y2 - y1) * halfWidth;
             float vx = (x3 - x1) * 0.095f, vy = (y3 - y1) * 0.095f;
             SetCorner(light, target.Bone, 0, cx - bx - vx, cy - by - vy);
             SetCorner(light, target.Bone, 2, cx - bx + vx, cy - by + vy);
@@ -421,11 +421,11 @@ namespace HollowKnightCult
             var page = (Spine.AtlasRegion)head.RendererObject;
             // Fraction of the quad height taken by the bottom border. The returned point is the
             // bottom edge midpoint raised to where the art starts.
-            float left = 6f / page.height;
-            float horizontalX = (head.Offset[0] + head.Offset[6]) * 0.5f;
-            float horizontalY = (head.Offset[1] + head.Offset[7]) * 0.5f;
+            float border = 6f / page.height;
+            float bottomX = (head.Offset[0] + head.Offset[6]) * 0.5f;
+            float bottomY = (head.Offset[1] + head.Offset[7]) * 0.5f;
             float upX = head.Offset[2] - head.Offset[0], upY = head.Offset[3] - head.Offset[1];
-            slot.Bone.LocalToWorld(horizontalX + upX * left, horizontalY + upY * left, out x, out y);
+            slot.Bone.LocalToWorld(bottomX + upX * border, bottomY + upY * border, out x, out y);
         }
 
         private static void SetCorner(Spine.RegionAttachment head, Spine.Bone bone, int offset, float worldX,
