@@ -149,10 +149,10 @@ public sealed class KnightBodyOverlay
         {
             // Signed sideways offset of the shoulder from the origin, clamped to ±14% of head
             // width.
-            float side_ = (topX - _originX) * -_downY + (topY - _originY) * _downX;
-            side_ = Math.Max(-_headWidth * .14f, Math.Min(_headWidth * .14f, side_));
-            float outX = _originX + _downX * _headWidth * .025f - _downY * side_;
-            float outY = _originY + _downY * _headWidth * .025f + _downX * side_;
+            float shoulderOffset = (topX - _originX) * -_downY + (topY - _originY) * _downX;
+            shoulderOffset = Math.Max(-_headWidth * .14f, Math.Min(_headWidth * .14f, shoulderOffset));
+            float outX = _originX + _downX * _headWidth * .025f - _downY * shoulderOffset;
+            float outY = _originY + _downY * _headWidth * .025f + _downX * shoulderOffset;
             // The elbow moves by half the shoulder's shift so the upper arm keeps its angle.
             midX += (outX - topX) * .5f; midY += (outY - topY) * .5f; topX = outX; topY = outY;
             if (_compactArms)
@@ -207,13 +207,13 @@ public sealed class KnightBodyOverlay
         else if (source is RegionAttachment region) { points = new float[8]; region.ComputeWorldVertices(slot.Bone, points, 0, 2); }
         else return null;
         Bone crossBone = IsTorso(slot) ? _skeleton.FindBone("BACK_TOP") : slot.Bone;
-        float crossX = -_downY, crossY = _downX, strength = IsTorso(slot) ? .65f : .52f;
+        float crossX = -_downY, crossY = _downX, keep = IsTorso(slot) ? .65f : .52f;
         for (int i = 0; i < points.Length; i += 2)
         {
-            float along = (points[i] - crossBone.WorldX) * crossX + (points[i + 1] - crossBone.WorldY) * crossY;
+            float sideways = (points[i] - crossBone.WorldX) * crossX + (points[i + 1] - crossBone.WorldY) * crossY;
             // Only the sideways distance from the cross bone shrinks: the torso keeps 65%, so a
             // point 10 units out lands at 6.5.
-            float x = points[i] - crossX * along * (1 - strength), y = points[i + 1] - crossY * along * (1 - strength);
+            float x = points[i] - crossX * sideways * (1 - keep), y = points[i + 1] - crossY * sideways * (1 - keep);
             if (dark is MeshAttachment fitted) slot.Bone.WorldToLocal(x, y, out fitted.Vertices[i], out fitted.Vertices[i + 1]);
             else Corner((RegionAttachment)dark, slot.Bone, i, x, y);
         }
@@ -226,25 +226,25 @@ public sealed class KnightBodyOverlay
     {
         Attachment body = _skeleton.FindSlot("images/Body").Attachment;
         if (body == null || Math.Abs(_centralSlot.Bone.A * _centralSlot.Bone.D - _centralSlot.Bone.B * _centralSlot.Bone.C) < .00000001f) return null;
-        Bone lt = _skeleton.FindBone("FOOT_LEFT"), rt = _skeleton.FindBone("FOOT_RIGHT");
+        Bone leftFoot = _skeleton.FindBone("FOOT_LEFT"), rightFoot = _skeleton.FindBone("FOOT_RIGHT");
         // Cloak length follows the average foot depth below the origin, minus 7% of head width,
         // clamped to 30–65%.
-        float outer = (Depth(lt.WorldX, lt.WorldY) + Depth(rt.WorldX, rt.WorldY)) * .5f;
-        float open = Math.Max(_headWidth * .3f, Math.Min(_headWidth * .65f, outer - _headWidth * .07f));
+        float feetDepth = (Depth(leftFoot.WorldX, leftFoot.WorldY) + Depth(rightFoot.WorldX, rightFoot.WorldY)) * .5f;
+        float length = Math.Max(_headWidth * .3f, Math.Min(_headWidth * .65f, feetDepth - _headWidth * .07f));
         float topX = _originX - _downX * _headWidth * .035f, topY = _originY - _downY * _headWidth * .035f;
-        float bottomX = _originX + _downX * open, bottomY = _originY + _downY * open;
-        // Both ends grow by 6/409 of the cloak length; with head width 1 and open 0.5 that is
+        float bottomX = _originX + _downX * length, bottomY = _originY + _downY * length;
+        // Both ends grow by 6/409 of the cloak length; with head width 1 and length 0.5 that is
         // about 0.0078 each.
-        float shift = (open + _headWidth * .035f) * 6 / 409f;
+        float shift = (length + _headWidth * .035f) * 6 / 409f;
         topX -= _downX * shift; topY -= _downY * shift; bottomX += _downX * shift; bottomY += _downY * shift;
-        float ortho_x = -_downY, ortho_y = _downX;
-        float localWidth = _headWidth * .28f * 349 / 337, rightWidth = localWidth;
+        float crossX = -_downY, crossY = _downX;
+        float halfWidth = _headWidth * .28f * 349 / 337;
         // Spine region offsets run bottom-left, top-left, top-right, bottom-right in pairs 0, 2,
         // 4, 6.
-        Corner(part, _centralSlot.Bone, 0, bottomX - ortho_x * rightWidth, bottomY - ortho_y * rightWidth);
-        Corner(part, _centralSlot.Bone, 2, topX - ortho_x * localWidth, topY - ortho_y * localWidth);
-        Corner(part, _centralSlot.Bone, 4, topX + ortho_x * localWidth, topY + ortho_y * localWidth);
-        Corner(part, _centralSlot.Bone, 6, bottomX + ortho_x * rightWidth, bottomY + ortho_y * rightWidth);
+        Corner(part, _centralSlot.Bone, 0, bottomX - crossX * halfWidth, bottomY - crossY * halfWidth);
+        Corner(part, _centralSlot.Bone, 2, topX - crossX * halfWidth, topY - crossY * halfWidth);
+        Corner(part, _centralSlot.Bone, 4, topX + crossX * halfWidth, topY + crossY * halfWidth);
+        Corner(part, _centralSlot.Bone, 6, bottomX + crossX * halfWidth, bottomY + crossY * halfWidth);
         return part;
     }
 
